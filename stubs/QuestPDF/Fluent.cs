@@ -233,32 +233,29 @@ public class TextDescriptor : Element {
         var line = new List<Piece>();
         var lines = new List<List<Piece>> { line };
         float used = 0;
-        bool wrapped = false;
         var style = context.Style;
 
         // 空行沿用目前字型的高度
-        void EndLine(bool wrap) {
+        void EndLine() {
             if (line.Count == 0) {
                 line.Add(new Piece { Paint = Fonts.Runs(style, "").First().Paint, Style = style, IsSpace = true });
             }
             lines.Add(line = new List<Piece>());
             used = 0;
-            wrapped = wrap;
         }
 
         void Add(string token) {
             if (token == "\n") {
-                EndLine(false);
+                EndLine();
                 return;
             }
+            // 空白留在原來那一行的行尾，換行只發生在字之前
             bool space = token[0] == ' ';
-            // 自動換行後，行首的空白不印
-            if (space && wrapped && line.Count == 0) return;
             var pieces = Fonts.Runs(style, token)
                 .Select(r => new Piece { Paint = r.Paint, Text = r.Text, Width = r.Paint.MeasureText(r.Text), Style = style, IsSpace = space })
                 .ToList();
             float tokenWidth = pieces.Sum(p => p.Width);
-            if (!space && line.Count > 0 && used + tokenWidth > width) EndLine(true);
+            if (!space && line.Count > 0 && used + tokenWidth > width) EndLine();
             if (!space && tokenWidth > width && token.Length > 1) {
                 // 一個字比整行還寬，就逐字換行
                 foreach (Match character in Characters.Matches(token)) Add(character.Value);
@@ -273,7 +270,7 @@ public class TextDescriptor : Element {
             foreach (Match token in Tokens.Matches(span.Text(context).Replace("\t", "    "))) Add(token.Value);
         }
         if (line.Count == 0) {
-            EndLine(false);
+            EndLine();
             lines.Remove(line);
         }
 

@@ -74,6 +74,14 @@ public class ConverterTests {
             Assert.Single(Regex.Matches(all, $"段落{i}結束"));
         }
         AssertInOrder(all, Enumerable.Range(1, 60).Select(i => $"段落{i}結束").ToArray());
+
+        // 分頁不切過文字行：除了頁尾，每一行的基線都在頁尾那一行之上至少一行高
+        using var document = PdfDocument.Open(temp.PathOf("long.pdf"));
+        foreach (var page in document.GetPages()) {
+            var baselines = page.Letters.Select(l => l.StartBaseLine.Y).ToList();
+            double footer = baselines.Min();
+            Assert.All(baselines.Where(b => b > footer + 0.5), b => Assert.True(b >= footer + 12, $"第 {page.Number} 頁有一行被切開"));
+        }
     }
 
     [Fact]
