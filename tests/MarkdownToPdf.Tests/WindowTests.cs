@@ -15,25 +15,32 @@ public class WindowTests {
         var captions = new List<string>();
         Exception? failure = null;
         var thread = new Thread(() => {
-            using var form = new MainForm();
-            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) {
-                    captions.Add(box.Text);
-                    box.Close();
-                }
-            };
-            timer.Start();
-            form.Shown += (s, e) => {
-                try {
-                    steps(form);
-                }
-                catch (Exception ex) {
-                    failure = ex;
-                }
-                form.Close();
-            };
-            Application.Run(form);
+            try {
+                // 與 Main 相同，先設定應用程式再建立視窗
+                ApplicationConfiguration.Initialize();
+                using var form = new MainForm();
+                using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                timer.Tick += (s, e) => {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) {
+                        captions.Add(box.Text);
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                form.Shown += (s, e) => {
+                    try {
+                        steps(form);
+                    }
+                    catch (Exception ex) {
+                        failure = ex;
+                    }
+                    form.Close();
+                };
+                Application.Run(form);
+            }
+            catch (Exception ex) {
+                failure = ex;
+            }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
