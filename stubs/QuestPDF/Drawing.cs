@@ -120,14 +120,16 @@ internal class LayoutContext {
         canvas.ClipRect(new SKRect(0, top, 10000, top + end - start));
         canvas.Translate(left, top - start);
         foreach (var command in Commands) {
+            bool onPage = command.TextPaint == null
+                ? command.Y < end && command.Y + command.Height > start
+                : command.Y >= start && command.Y < end && command.Text != "";
+            if (!onPage) continue;
             using var paint = command.TextPaint?.Clone() ?? new SKPaint { IsAntialias = true };
             paint.Color = SKColor.Parse(command.Color);
             if (command.TextPaint == null) {
-                if (command.Y < end && command.Y + command.Height > start) {
-                    canvas.DrawRect(command.X, command.Y, command.Width, command.Height, paint);
-                }
+                canvas.DrawRect(command.X, command.Y, command.Width, command.Height, paint);
             }
-            else if (command.Y >= start && command.Y < end && command.Text != "") {
+            else {
                 canvas.DrawText(command.Text, command.X, command.Y + command.Height, paint);
             }
         }
