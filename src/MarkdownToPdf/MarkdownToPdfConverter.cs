@@ -216,8 +216,8 @@ public class MarkdownToPdfConverter
     // 標準文件標題階層
     private void RenderHeading(HeadingBlock heading, ColumnDescriptor column)
     {
-        // Headings keep only literal, code and nested-container text. Emphasis, link targets and
-        // line breaks are lost, and a null Inline gives an empty heading.
+        // Headings keep only literal, code, line-break and nested-container text. Emphasis and link
+        // targets are lost, and a null Inline gives an empty heading.
         string text = GetInlineText(heading.Inline);  // 呼叫 GetInlineText 輔助函式，把標題文字乾淨地榨取出來
 
         // 字級控制豎列
@@ -255,16 +255,16 @@ public class MarkdownToPdfConverter
     // 有序（1., 2.）與無序（-）清單
     private void RenderList(ListBlock list, ColumnDescriptor column)
     {
-        // Numbering always starts at 1 for each list.
+        // Numbering starts at the list's first number, for example 3 for "3." or 4 for "iv.".
         bool ordered = list.IsOrdered;
-        int number = 1; // 用來計數「1.」、「2.」、「3.」
+        int number = int.TryParse(list.OrderedStart, out int start) ? start : 1; // 用來計數「1.」、「2.」、「3.」
 
         foreach (Block item in list)  // ListBlock 繼承自 ContainerBlock，可以直接列舉
         {
             if (item is not ListItemBlock listItem) continue;
 
             // 依有序或無序再次分類
-            string marker = ordered ? $"{number}." : "•";
+            string marker = ordered ? FormatListNumber(list.BulletType, number) + "." : "•";
 
             // [Row] → 並排排版
             column.Item().PaddingLeft(16).Row(row =>
@@ -291,15 +291,29 @@ public class MarkdownToPdfConverter
         }
     }
 
+    // 依清單擴充的編號種類寫出序號：a/A 用字母、i/I 用羅馬數字，其餘用阿拉伯數字
+    private static string FormatListNumber(char bulletType, int number)
+    {
+        if (bulletType is 'a' or 'A') return ((char)(bulletType + number - 1)).ToString();
+        if (bulletType is not ('i' or 'I')) return number.ToString();
+
+        string roman = "";
+        foreach (var (value, numeral) in new[] { (1000, "m"), (900, "cm"), (500, "d"), (400, "cd"), (100, "c"), (90, "xc"), (50, "l"), (40, "xl"), (10, "x"), (9, "ix"), (5, "v"), (4, "iv"), (1, "i") })
+        {
+            for (; number >= value; number -= value) roman += numeral;
+        }
+        return bulletType == 'I' ? roman.ToUpperInvariant() : roman;
+    }
+
     // 將程式碼區塊印成「帶有淺灰背景與細灰邊框的等寬字體盒子」
     private void RenderCodeBlock(CodeBlock code, ColumnDescriptor column)
     {
         // 內嵌代碼區
         string content = code.Lines.ToString();
 
-        // QuestPDF applies these calls outside-in, so the 8pt padding lies outside the border and
-        // background, and the text sits directly against the border.
-        column.Item().Padding(8).Background(Colors.Grey.Lighten5).Border(1).BorderColor(Colors.Grey.Lighten2)  // 內邊距 8pt、淺灰背景（Colors.Grey.Lighten5）、細灰色單線邊框
+        // QuestPDF applies these calls outside-in, so the 8pt padding comes last to lie inside the
+        // border and background.
+        column.Item().Background(Colors.Grey.Lighten5).Border(1).BorderColor(Colors.Grey.Lighten2).Padding(8)  // 淺灰背景（Colors.Grey.Lighten5）、細灰色單線邊框、內邊距 8pt
             .Text(content)
             .FontFamily(CodeFontFamily)   // 強制指定為等寬字型
             .FontSize(10)
@@ -332,8 +346,8 @@ public class MarkdownToPdfConverter
         }
 
         // The grid is as wide as the widest row, for example 4 columns when rows have 3, 4 and 2
-        // cells.
-        int columnCount = rows.Max(r => r.Count);   // 計算每一列該切成幾格
+        // cells; a cell that spans columns counts each of them.
+        int columnCount = rows.Max(r => r.OfType<TableCell>().Sum(c => c.ColumnSpan));   // 計算每一列該切成幾格
 
         // Table，專門把格子排入畫布中
         column.Item().Table(t =>
@@ -360,6 +374,7 @@ public class MarkdownToPdfConverter
                     // 在標題列或是任何儲存格外加紋理、邊框與背景色、 如果這個格子屬於標題列 (IsHeader)，就自動給它一層醒目的亮灰色
                     // 這是一行用程式邏輯決定的「三元運算子 (Ternary Operator)」
                     var cell = t.Cell()
+                        .ColumnSpan((uint)tableCell.ColumnSpan)   // 跨欄的格子佔滿它的欄數，後面的格子才不會錯位
                         .Padding(4)
                         .Border(1)
                         .BorderColor(Colors.Grey.Lighten2)
@@ -386,19 +401,26 @@ public class MarkdownToPdfConverter
                 case LiteralInline literal:
                     text.Span(literal.Content.ToString());   // 一般字串字串  span化
                     break;
-                case EmphasisInline emphasis:
+                case EmphasisInline emphasis when emphasis.DelimiterChar is '*' or '_':
                     string emphasisText = GetInlineText(emphasis);
-                    // Only the delimiter count is checked, not the character, so any two-character
-                    // delimiter becomes bold and every other count becomes italic. Nested styling
-                    // inside is flattened to plain text by GetInlineText.
+                    // Two delimiters make bold and one makes italic; ***text*** parses as italic
+                    // around a single bold emphasis and gets both. Other nested styling inside is
+                    // flattened to plain text by GetInlineText.
                     if (emphasis.DelimiterCount == 2)   // **
                     {
                         text.Span(emphasisText).Bold();
+                    }
+                    else if (emphasis.FirstChild is EmphasisInline { DelimiterCount: 2 } inner && inner.NextSibling is null)   // ***
+                    {
+                        text.Span(emphasisText).Bold().Italic();
                     }
                     else  // *
                     {
                         text.Span(emphasisText).Italic();
                     }
+                    break;
+                case EmphasisInline { DelimiterChar: '~', DelimiterCount: 2 } strikethrough:
+                    text.Span(GetInlineText(strikethrough)).Strikethrough();   // ~~刪除線~~
                     break;
                 case CodeInline code:
                     text.Span(code.Content).FontFamily(CodeFontFamily).FontColor(Colors.Grey.Darken4);   // 行內程式碼
@@ -429,7 +451,8 @@ public class MarkdownToPdfConverter
                     text.Span(html.Tag); // HTML 標籤原樣輸出
                     break;
                 // EmphasisInline and LinkInline are ContainerInlines too, so this catch-all must
-                // stay last. Inline kinds not listed here produce no output.
+                // stay last; other emphasis such as ==marked== prints as plain text. Inline kinds
+                // not listed here produce no output.
                 case ContainerInline container:
                     RenderInline(container, text); // 如果內部還有巢狀的容器結構，則遞迴處理
                     break;
@@ -444,8 +467,8 @@ public class MarkdownToPdfConverter
         if (inline == null) return string.Empty;
 
         StringBuilder interResult = new StringBuilder();
-        // Only literal, code and container inlines contribute; line breaks, HTML and autolinks are
-        // dropped from the result.
+        // Only literal, code, line-break and container inlines contribute; a line break starts a new
+        // line as in RenderInline, and HTML and autolinks are dropped from the result.
         foreach (Inline item in inline)
         {
             switch (item)
@@ -458,6 +481,9 @@ public class MarkdownToPdfConverter
                     break;
                 case CodeInline code:
                     interResult.Append(code.Content);
+                    break;
+                case LineBreakInline:
+                    interResult.Append('\n');
                     break;
             }
         }

@@ -128,17 +128,29 @@ public class TableColumnsDefinitionDescriptor {
 }
 
 /// <summary>
-/// Equal-width columns, cells filled left to right, row by row; each row as tall as its tallest
-/// cell, and never cut by a page.
+/// A table cell; it may span several columns.
+/// </summary>
+public class TableCellContainer : Container {
+    internal int Span = 1;
+
+    public TableCellContainer ColumnSpan(uint value) {
+        Span = (int)value;
+        return this;
+    }
+}
+
+/// <summary>
+/// Equal-width columns, cells filled left to right, row by row; a cell that spans columns takes
+/// that many slots. Each row is as tall as its tallest cell, and never cut by a page.
 /// </summary>
 public class TableDescriptor : Element {
     readonly TableColumnsDefinitionDescriptor columns = new();
-    readonly List<Container> cells = new();
+    readonly List<TableCellContainer> cells = new();
 
     public void ColumnsDefinition(Action<TableColumnsDefinitionDescriptor> handler) => handler(columns);
 
-    public Container Cell() {
-        var cell = new Container();
+    public TableCellContainer Cell() {
+        var cell = new TableCellContainer();
         cells.Add(cell);
         return cell;
     }
@@ -146,12 +158,16 @@ public class TableDescriptor : Element {
     internal override float Layout(LayoutContext context, float x, float y, float width, float minHeight) {
         int count = columns.Count;
         float cellWidth = width / count, top = y;
-        for (int i = 0; i < cells.Count; i += count) {
-            var row = cells.Skip(i).Take(count).ToList();
+        for (int i = 0; i < cells.Count;) {
+            // 一列排到放不下下一格為止，並記下每格從第幾欄開始
+            var row = new List<(TableCellContainer Cell, int Column)>();
+            for (int used = 0; i < cells.Count && (used == 0 || used + cells[i].Span <= count); used += cells[i++].Span) {
+                row.Add((cells[i], used));
+            }
             // 先在草稿上量出最高的格子，再以這個高度排入每一格
-            float height = row.Max(c => c.Layout(new LayoutContext(context.Style, context.PageNumber, context.TotalPages), 0, 0, cellWidth, 0));
-            for (int j = 0; j < row.Count; j++) {
-                row[j].Layout(context, x + j * cellWidth, y, cellWidth, height);
+            float height = row.Max(c => c.Cell.Layout(new LayoutContext(context.Style, context.PageNumber, context.TotalPages), 0, 0, cellWidth * c.Cell.Span, 0));
+            foreach (var (cell, column) in row) {
+                cell.Layout(context, x + column * cellWidth, y, cellWidth * cell.Span, height);
             }
             context.Lines.Add((y, y + height));
             y += height;
@@ -193,6 +209,7 @@ public class TextSpanDescriptor {
     public TextSpanDescriptor Bold() => Set(s => s.Bold());
     public TextSpanDescriptor Italic() => Set(s => s.With(x => x.IsItalic = true));
     public TextSpanDescriptor Underline() => Set(s => s.With(x => x.IsUnderline = true));
+    public TextSpanDescriptor Strikethrough() => Set(s => s.With(x => x.IsStrikethrough = true));
 }
 
 /// <summary>
@@ -284,6 +301,9 @@ public class TextDescriptor : Element {
                 context.Commands.Add(new DrawCommand { X = left, Y = y, Height = ascent, Color = color, TextPaint = piece.Paint, Text = piece.Text });
                 if (piece.Style.IsUnderline) {
                     context.Rect(color, left, y + ascent + piece.Paint.TextSize * 0.1f, piece.Width, piece.Paint.TextSize * 0.06f);
+                }
+                if (piece.Style.IsStrikethrough) {
+                    context.Rect(color, left, y + ascent - piece.Paint.TextSize * 0.3f, piece.Width, piece.Paint.TextSize * 0.06f);
                 }
                 left += piece.Width;
             }

@@ -18,7 +18,7 @@ public class TextStyle {
 
     internal string? Family, Color;
     internal float? Size;
-    internal bool IsBold, IsItalic, IsUnderline;
+    internal bool IsBold, IsItalic, IsUnderline, IsStrikethrough;
 
     internal TextStyle With(Action<TextStyle> change) {
         var style = (TextStyle)MemberwiseClone();
@@ -38,6 +38,7 @@ public class TextStyle {
         s.IsBold |= over.IsBold;
         s.IsItalic |= over.IsItalic;
         s.IsUnderline |= over.IsUnderline;
+        s.IsStrikethrough |= over.IsStrikethrough;
     });
 }
 

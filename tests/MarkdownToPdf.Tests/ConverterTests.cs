@@ -56,6 +56,28 @@ public class ConverterTests {
     }
 
     [Fact]
+    public void ConvertText_CellSpanningColumnsKeepsLaterRowsInTheirColumns() {
+        using var temp = new TempFolder();
+        var pdf = temp.PathOf("span.pdf");
+        new MarkdownToPdfConverter().ConvertText("""
+            +---+---+---+
+            | a | b | c |
+            +===+===+===+
+            | d     | e |
+            +---+---+---+
+            | f | g | h |
+            +---+---+---+
+            """, pdf);
+
+        using var document = PdfDocument.Open(pdf);
+        var letters = document.GetPage(1).Letters.Where(l => char.IsLower(l.Value, 0)).ToDictionary(l => l.Value, l => l.StartBaseLine);
+        foreach (var (above, below) in new[] { ("a", "d"), ("c", "e"), ("a", "f"), ("c", "h") }) {
+            Assert.Equal(letters[above].X, letters[below].X, 1);
+        }
+        Assert.True(letters["f"].Y < letters["d"].Y);
+    }
+
+    [Fact]
     public void ConvertFile_LongDocumentRunsOntoSeveralPages() {
         using var temp = new TempFolder();
         var paragraphs = Enumerable.Range(1, 60).Select(i => $"段落{i}開始 " + string.Concat(Enumerable.Repeat("lorem ipsum 文字 ", 20)) + $"段落{i}結束");
