@@ -51,7 +51,7 @@ public class MarkdownToPdfConverter
                 catch
                 {
                     // 萬一掃描整個字型資料夾失敗，退回手動註冊微軟正黑體與 Consolas 的常用變體
-                    string[] protectiveFonts = new[]
+                    string[] fallbackFontPaths = new[]
                     {
                         Path.Combine(systemFontsPath, "msjh.ttc"),
                         Path.Combine(systemFontsPath, "msjhbd.ttc"),
@@ -62,7 +62,7 @@ public class MarkdownToPdfConverter
                         Path.Combine(systemFontsPath, "consolaz.ttf")
                     };
 
-                    foreach (string fontPath in protectiveFonts)
+                    foreach (string fontPath in fallbackFontPaths)
                     {
                         if (File.Exists(fontPath))
                         {
@@ -466,7 +466,7 @@ public class MarkdownToPdfConverter
         // A null container yields an empty string rather than throwing.
         if (inline == null) return string.Empty;
 
-        StringBuilder interResult = new StringBuilder();
+        StringBuilder result = new StringBuilder();
         // Only literal, code, line-break and container inlines contribute; a line break starts a new
         // line as in RenderInline, and HTML and autolinks are dropped from the result.
         foreach (Inline item in inline)
@@ -474,20 +474,20 @@ public class MarkdownToPdfConverter
             switch (item)
             {
                 case LiteralInline literal:
-                    interResult.Append(literal.Content.ToString());
+                    result.Append(literal.Content.ToString());
                     break;
                 case ContainerInline container:
-                    interResult.Append(GetInlineText(container));
+                    result.Append(GetInlineText(container));
                     break;
                 case CodeInline code:
-                    interResult.Append(code.Content);
+                    result.Append(code.Content);
                     break;
                 case LineBreakInline:
-                    interResult.Append('\n');
+                    result.Append('\n');
                     break;
             }
         }
-        return interResult.ToString();
+        return result.ToString();
     }
 
     // 即為格式正確、資料單元格（Cell）中的內容渲染並輸出到 PDF 或畫布上（ "| 姓名 | 數值 | 國家 | " 字串，變成表格內容的文字塊）
@@ -495,18 +495,18 @@ public class MarkdownToPdfConverter
     {
         // The flag puts a newline only between paragraphs, so two paragraphs "A" and "B" render as
         // "A\nB" with no leading or trailing break.
-        bool isFirstLine = true;
+        bool isFirstParagraph = true;
         foreach (Block cellBlock in cell)  // 逐個內部結構單位：它可能是純文字段落，也可能是包含關鍵字加粗（**），或包含斜體與行內程式碼
         {
             if (cellBlock is ParagraphBlock para && para.Inline != null)  // 確認這個單元格裡面是不是裝了正常的寫作段落 (ParagraphBlock)
             {
-                if (!isFirstLine)
+                if (!isFirstParagraph)
                 {
                     text.Span("\n");  // 如果同一個格子「曾經換過行」，就手動再補一個換行的動作。
                 }
 
                 RenderInline(para.Inline, text);  // RenderInline 専屬處理處理 ** 粗體、*斜體、`程式碼區塊
-                isFirstLine = false;
+                isFirstParagraph = false;
             }
             else if (cellBlock is ContainerBlock container)
             {
@@ -515,13 +515,13 @@ public class MarkdownToPdfConverter
                 {
                     if (child is ParagraphBlock p && p.Inline != null)
                     {
-                        if (!isFirstLine)
+                        if (!isFirstParagraph)
                         {
                             text.Span("\n");
                         }
 
                         RenderInline(p.Inline, text);
-                        isFirstLine = false;
+                        isFirstParagraph = false;
                     }
                 }
             }
