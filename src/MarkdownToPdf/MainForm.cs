@@ -406,7 +406,7 @@ internal class MainForm : Form {
         }
 
         AppendLog($"轉換完成：成功 {success}/{mdFiles.Count}");
-        UpdateStatus($"完成", Color.Green);
+        UpdateStatus("完成", Color.Green);
         ShowMessageBox($"批次轉換完成！\n成功：{success}/{mdFiles.Count}", "完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
         EnableConvertButton();
     }
